@@ -70,7 +70,7 @@ namespace ALVOVIA.AutoUpdater
                     throw new MissingMemberException($"Please set {nameof(autoUpdateInfo.CurrentVersion)} or {nameof(autoUpdateInfo.VersionEndpoint)}");
                 if (autoUpdateInfo.InstalledVersion == null)
                     throw new MissingMemberException($"{nameof(autoUpdateInfo.InstalledVersion)} may not be null");
-                if (autoUpdateInfo.InstallZipFile?.Length == 0 && string.IsNullOrWhiteSpace(autoUpdateInfo.DownloadEndpoint?.Url))
+                if ((autoUpdateInfo.InstallZipFile?.Length ?? 0) == 0 && string.IsNullOrWhiteSpace(autoUpdateInfo.DownloadEndpoint?.Url))
                     throw new MissingMemberException($"Please set {nameof(autoUpdateInfo.InstallZipFile)} or {nameof(autoUpdateInfo.DownloadEndpoint)}");
                 return new AutoUpdateManager(autoUpdateInfo).StartProcessAsync().GetAwaiter().GetResult();
             }
@@ -126,6 +126,7 @@ namespace ALVOVIA.AutoUpdater
                 if (DownloadUpdate())
                 {
                     Log("Download process completed");
+                    WrtieLogToFile();
                     Exit();
                     Log($"Process killed");
                     return true;

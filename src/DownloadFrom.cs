@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -41,7 +42,7 @@ namespace ALVOVIA.AutoUpdater
             if (_autoUpdateInfo.InstallZipFile != null && _autoUpdateInfo.InstallZipFile.Length > 0)
             {
                 AutoUpdateManager.Log($"File copy Started");
-                var fileName = Process.GetCurrentProcess().MainModule?.FileName;
+                var fileName = Assembly.GetEntryAssembly()?.Location;
                 if (string.IsNullOrWhiteSpace(fileName))
                     fileName = "ALVOVIA.installation.zip";
                 else
@@ -56,6 +57,7 @@ namespace ALVOVIA.AutoUpdater
                     File.Delete(httpPath);
                 File.WriteAllBytes(httpPath, _autoUpdateInfo.InstallZipFile);
                 StartIntallerApplication(httpPath);
+                this.DialogResult = DialogResult.OK;
                 return;
             }
             AutoUpdateManager.Log($"Downloading Started");
@@ -161,7 +163,7 @@ namespace ALVOVIA.AutoUpdater
 
         private void StartIntallerApplication(string filePath)
         {
-            var currentAppExe = Process.GetCurrentProcess().MainModule?.FileName;
+            var currentAppExe = Assembly.GetEntryAssembly()?.Location;
             var installApp = Path.GetDirectoryName(currentAppExe);
             var autoUpdateInstallerAppExe = Path.Combine(_tempPath, $"ALVOVIA.AutoUpdateInstaller.exe");
             File.WriteAllBytes(autoUpdateInstallerAppExe, Properties.Resources.ALVOVIA_AutoUpdateInstaller);
