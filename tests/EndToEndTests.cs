@@ -33,9 +33,9 @@ namespace ALVOVIA.AutoUpdater.Tests
         private static void AssertExampleUpdates(bool fromZip)
         {
             var work = NewFolder();
-            var app = Path.Combine(work, "app");
+            var app = Directory.CreateDirectory(Path.Combine(work, "app")).FullName;
             foreach (var file in Directory.GetFiles(Built("example")))
-                File.Copy(file, Path.Combine(Directory.CreateDirectory(app).FullName, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
             var exe = Path.Combine(app, "ALVOVIA.AutoUpdater.Example.exe");
             bool exited, updated = false;
             var url = $"http://127.0.0.1:{AutoUpdateManagerTests.FreePort()}/";
@@ -70,6 +70,5 @@ namespace ALVOVIA.AutoUpdater.Tests
         private static string Built(string project) => Path.Combine(Root, project, AppDomain.CurrentDomain.BaseDirectory.Substring(Path.Combine(Root, "tests").Length + 1));
 
         private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-
     }
 }
