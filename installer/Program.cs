@@ -31,13 +31,10 @@ namespace ALVOVIA.AutoUpdateInstaller
                     foreach (var entry in zip.Entries)
                     {
                         var path = Path.Combine(output, entry.FullName);
-                        if (string.IsNullOrEmpty(entry.Name))
-                        {
-                            Directory.CreateDirectory(path);
-                            continue;
-                        }
                         Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        entry.ExtractToFile(path, true);
+                        //an entry without a name is a folder
+                        if (entry.Name.Length > 0)
+                            entry.ExtractToFile(path, true);
                     }
                 }
             }
