@@ -119,7 +119,7 @@ namespace ALVOVIA.AutoUpdater
             _isWinFormsApplication = Application.MessageLoop;
             if (!_isWinFormsApplication)
                 Application.EnableVisualStyles();
-            Version currentVersion = await GetCurrentVersion();
+            Version currentVersion = Task.Run(GetCurrentVersion).GetAwaiter().GetResult();
             if (_autoUpdate.InstalledVersion < currentVersion)
             {
                 Log($"Version: " + _autoUpdate.InstalledVersion.ToString() + " - " + currentVersion.ToString());
@@ -244,6 +244,7 @@ namespace ALVOVIA.AutoUpdater
         {
             using (var response = await client.GetAsync(requestUrl, HttpCompletionOption.ResponseHeadersRead))
             {
+                response.EnsureSuccessStatusCode();
                 var contentLength = response.Content.Headers.ContentLength;
                 using (var download = await response.Content.ReadAsStreamAsync())
                 {

@@ -176,7 +176,7 @@ namespace ALVOVIA.AutoUpdater
                 {
                     param.Append($" --args \"");
                 }
-                param.Append($"\"{args[i]}\"");
+                param.Append($"\\\"{args[i]}\\\"");
                 param.Append(i.Equals(args.Length - 1) ? "\"" : " ");
             }
             AutoUpdateManager.Log($"Installation application arguments: {param}");

@@ -5,7 +5,9 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 // Start shares one static log, and its dialog needs the display to itself
@@ -42,6 +44,23 @@ namespace ALVOVIA.AutoUpdater.Tests
             Assert.Equal("{\"Name\":\"app\"} Bearer token", await request);
             Assert.DoesNotContain("Version checking error", log);
             Assert.Contains("Installed version is latest 1.0", log);
+
+            //the same from a Windows Forms program's running message loop
+            _ = ServeOnce(out url, 200, "0.9");
+            var info = new AutoUpdateInfo { InstalledVersion = Installed, VersionEndpoint = new VesionEndpointInfo { Url = url }, DownloadEndpoint = new EndpointInfo { Url = url } };
+            var returned = default(bool?);
+            //Mono's Windows Forms runs every thread's continuations on the thread that made the first control: let that be the tests' own
+            new Control().Dispose();
+            var program = new Thread(() =>
+            {
+                var form = new Form();
+                form.Shown += (sender, e) => form.BeginInvoke(new Action(() => { returned = AutoUpdateManager.Start(info); form.Close(); }));
+                Application.Run(form);
+            }) { IsBackground = true };
+            program.SetApartmentState(ApartmentState.STA);
+            program.Start();
+            Assert.True(program.Join(TimeSpan.FromSeconds(30)), "Start did not return");
+            Assert.False(returned);
         }
 
         [Fact]
@@ -116,6 +135,11 @@ namespace ALVOVIA.AutoUpdater.Tests
             }
             Assert.Equal(100000, last.BytesTransferred);
             Assert.Equal(100, last.ProgressPercentage);
+
+            //an error page is no download
+            _ = ServeOnce(out url, 500, "error");
+            using (var client = new HttpClient())
+                await Assert.ThrowsAsync<HttpRequestException>(() => client.DownloadDataAsync(url, new MemoryStream(), progress));
         }
 
         private static string StartAndReadLog(AutoUpdateInfo info)
