@@ -45,22 +45,16 @@ namespace ALVOVIA.AutoUpdater.Tests
             Assert.DoesNotContain("Version checking error", log);
             Assert.Contains("Installed version is latest 1.0", log);
 
-            //the same from a Windows Forms program's running message loop
+            //the same from a Windows Forms program's running message loop, in a domain of its own:
+            //Mono's Windows Forms runs a domain's continuations on the thread that made its first control
             _ = ServeOnce(out url, 200, "0.9");
-            var info = new AutoUpdateInfo { InstalledVersion = Installed, VersionEndpoint = new VesionEndpointInfo { Url = url }, DownloadEndpoint = new EndpointInfo { Url = url } };
-            var returned = default(bool?);
-            //Mono's Windows Forms runs every thread's continuations on the thread that made the first control: let that be the tests' own
-            new Control().Dispose();
-            var program = new Thread(() =>
-            {
-                var form = new Form();
-                form.Shown += (sender, e) => form.BeginInvoke(new Action(() => { returned = AutoUpdateManager.Start(info); form.Close(); }));
-                Application.Run(form);
-            }) { IsBackground = true };
-            program.SetApartmentState(ApartmentState.STA);
-            program.Start();
-            Assert.True(program.Join(TimeSpan.FromSeconds(30)), "Start did not return");
-            Assert.False(returned);
+            var program = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
+            program.SetData("url", url);
+            var loop = new Thread(() => program.DoCallBack(StartFromMessageLoop)) { IsBackground = true };
+            loop.SetApartmentState(ApartmentState.STA);
+            loop.Start();
+            Assert.True(loop.Join(TimeSpan.FromSeconds(30)), "Start did not return");
+            Assert.Equal(false, program.GetData("returned"));
         }
 
         [Fact]
@@ -140,6 +134,18 @@ namespace ALVOVIA.AutoUpdater.Tests
             _ = ServeOnce(out url, 500, "error");
             using (var client = new HttpClient())
                 await Assert.ThrowsAsync<HttpRequestException>(() => client.DownloadDataAsync(url, new MemoryStream(), progress));
+        }
+
+        private static void StartFromMessageLoop()
+        {
+            var url = (string)AppDomain.CurrentDomain.GetData("url");
+            var form = new Form();
+            form.Shown += (sender, e) => form.BeginInvoke(new Action(() =>
+            {
+                AppDomain.CurrentDomain.SetData("returned", AutoUpdateManager.Start(new AutoUpdateInfo { InstalledVersion = Installed, VersionEndpoint = new VesionEndpointInfo { Url = url }, DownloadEndpoint = new EndpointInfo { Url = url } }));
+                form.Close();
+            }));
+            Application.Run(form);
         }
 
         private static string StartAndReadLog(AutoUpdateInfo info)
