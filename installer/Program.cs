@@ -6,7 +6,7 @@ using System.IO.Compression;
 namespace ALVOVIA.AutoUpdateInstaller
 {
     /// <summary>
-    /// Started by ALVOVIA.AutoUpdater (DownloadFrom.StartIntallerApplication) with
+    /// Started by ALVOVIA.AutoUpdater (DownloadFrom.StartInstallerApplication) with
     /// --input "zip" --output "program folder" --executable "program exe" [--args "program arguments"]
     /// </summary>
     internal static class Program

@@ -77,14 +77,14 @@ namespace ALVOVIA.AutoUpdater
             finally
             {
                 Log($"Version Finished");
-                WrtieLogToFile();
+                WriteLogToFile();
             }
         }
         internal static void Log(string message)
         {
             LogBuilder.AppendLine($"{DateTime.Now.ToString("F")} {message}");
         }
-        private static void WrtieLogToFile()
+        private static void WriteLogToFile()
         {
             try
             {
@@ -126,7 +126,7 @@ namespace ALVOVIA.AutoUpdater
                 if (DownloadUpdate())
                 {
                     Log("Download process completed");
-                    WrtieLogToFile();
+                    WriteLogToFile();
                     Exit();
                     Log($"Process killed");
                     return true;

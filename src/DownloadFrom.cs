@@ -52,11 +52,11 @@ namespace ALVOVIA.AutoUpdater
                         fileName = fileName.Substring(0, fileName.Length - 4);
                     fileName += ".zip";
                 }
-                var httpPath = Path.Combine(_tempPath, fileName);
-                if (File.Exists(httpPath))
-                    File.Delete(httpPath);
-                File.WriteAllBytes(httpPath, _autoUpdateInfo.InstallZipFile);
-                StartIntallerApplication(httpPath);
+                var zipPath = Path.Combine(_tempPath, fileName);
+                if (File.Exists(zipPath))
+                    File.Delete(zipPath);
+                File.WriteAllBytes(zipPath, _autoUpdateInfo.InstallZipFile);
+                StartInstallerApplication(zipPath);
                 this.DialogResult = DialogResult.OK;
                 return;
             }
@@ -133,7 +133,7 @@ namespace ALVOVIA.AutoUpdater
                         throw new ArgumentNullException("Download stream empty");
                     AutoUpdateManager.Log($"Downloading successfully completed");
                 }
-                StartIntallerApplication(filePath);
+                StartInstallerApplication(filePath);
                 AutoUpdateManager.Log($"Downloading and starting installation process completed");
                 isSuccess = true;
             }
@@ -161,7 +161,7 @@ namespace ALVOVIA.AutoUpdater
             return (Math.Sign(byteCount) * num).ToString(CultureInfo.InvariantCulture) + ' ' + suf[place];
         }
 
-        private void StartIntallerApplication(string filePath)
+        private void StartInstallerApplication(string filePath)
         {
             var currentAppExe = Assembly.GetEntryAssembly()?.Location;
             var installApp = Path.GetDirectoryName(currentAppExe);
