@@ -209,8 +209,7 @@ namespace ALVOVIA.AutoUpdater
             }
             if (_isWinFormsApplication)
             {
-                var exitAction = new MethodInvoker(Application.Exit);
-                exitAction.Invoke();
+                Application.Exit();
             }
             else if (System.Windows.Application.Current != null)
             {
@@ -321,7 +320,7 @@ namespace ALVOVIA.AutoUpdater
         public float ProgressPercentage { get; private set; }
 
         private float GetProgressPercentage(float totalBytes, float currentBytes)
-            => ((float)currentBytes / totalBytes) * 100;
+            => (currentBytes / totalBytes) * 100;
     }
     public class HttpProgressHandler
     {
